@@ -740,9 +740,11 @@ namespace Sytaria.EIOBoard.CustomAction
                     case DialogResult.Retry:
                         // Retry looks up the failed action by name and runs it again, so
                         // actionMethod must be the name of a public static method of this class
-                        // taking only a Session. The retry's own result is discarded, and this
-                        // call still returns Success.
-                        typeof(CustomActions).GetMethod(actionMethod).Invoke(null, new Object[] { session });
+                        // taking only a Session. The retried run's result becomes this call's.
+                        if (typeof(CustomActions).GetMethod(actionMethod).Invoke(null, new Object[] { session }) is ActionResult retried)
+                        {
+                            result = retried;
+                        }
                         break;
                     case DialogResult.Cancel:
                         result = ActionResult.Failure;

@@ -10,9 +10,6 @@ using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.Win32;
 using Microsoft.Web.Administration;
-using Sytaria.EDBoard.BAO;
-using HelperLibrary = Sytaria.EDBoard.StartHelper.HelperLibrary;
-using ServiceHelper = Sytaria.EDBoard.ServiceHelperApp.ServiceHelper;
 
 namespace Sytaria.EIOBoard.CustomAction
 {

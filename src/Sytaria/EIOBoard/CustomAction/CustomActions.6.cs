@@ -10,8 +10,6 @@ using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 
 using HelperLibrary;
-using DatabaseUtility;
-using IISUtility;
 
 namespace Sytaria.EIOBoard.CustomAction
 {
@@ -783,7 +781,7 @@ namespace Sytaria.EIOBoard.CustomAction
         /// </summary>
         /// <param name="prop">OS property</param>
         /// <returns>Property first occurrence</returns>
-        public static object GetOSProperty(string prop)
+        public static string GetOSProperty(string prop)
         {
 
             // The property name is placed directly into the WQL text. The result is null when the
@@ -792,7 +790,7 @@ namespace Sytaria.EIOBoard.CustomAction
               string.Format("SELECT {0} FROM Win32_OperatingSystem", prop))
               .Get()
               .Cast<ManagementObject>()
-              .Select(x => x.GetPropertyValue(string.Format("{0}", prop)))
+              .Select(x => (string)x.GetPropertyValue(string.Format("{0}", prop)))
               .FirstOrDefault();
 
         }

@@ -163,9 +163,9 @@ namespace Sytaria.EIOBoard.CustomAction
             }
             finally
             {
-                // Runs even after a failure above and overwrites result, so an error logged in the
-                // catch is lost whenever the env.js update succeeds.
-                result = UpdateVMSuiteEnvironmentSettings(session);
+                // Runs even after a failure above; a failure from either step is kept.
+                ActionResult environmentResult = UpdateVMSuiteEnvironmentSettings(session);
+                result = result.Equals(ActionResult.Success) ? environmentResult : result;
             }
 
             UpdateLog(session, methodName, MessageType.CustomActionEnd);
@@ -444,6 +444,11 @@ namespace Sytaria.EIOBoard.CustomAction
 
                     if (helper.BackupDatabase(sqlStatement))
                     {
+                        if (sqlBackUpInfo.useDefaultBackupLocation)
+                        {
+                            // The procedure wrote the file to the server's backup folder.
+                            sqlBackUpInfo.backupFilePath = Helper.FixPath(helper.BackupFileDir) + backupFile;
+                        }
                         session["DATABASE_BACKUP_FILE_PATH"] = sqlBackUpInfo.backupFilePath;
                     }
                     else

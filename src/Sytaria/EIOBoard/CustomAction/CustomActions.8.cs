@@ -14,11 +14,9 @@ using System.Drawing;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using Microsoft.SqlServer.Management.Smo.Agent;
 using System.ServiceProcess;
 using HelperLibrary;
 using System.ServiceModel.Syndication;
-using TinyJson;
 
 
 namespace Sytaria.EIOBoard.CustomAction

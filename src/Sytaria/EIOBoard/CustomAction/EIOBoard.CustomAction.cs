@@ -17,6 +17,7 @@ namespace Sytaria.EIOBoard.CustomAction
         /// </summary>
         /// <param name="session"></param>
         /// <returns></returns>
+        [CustomAction]
         public static ActionResult RemoveOldSQLInstance(Session session)
         {
             ActionResult ar = ActionResult.NotExecuted;
