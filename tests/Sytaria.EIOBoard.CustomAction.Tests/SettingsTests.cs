@@ -42,6 +42,7 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
             Assert.Equal("sa", run.Session["DATABASE_USERNAME"]);
             Assert.Equal(@"C:\Apps\EIOBoard\", run.Session["EIOBOARD"]);
             Assert.Equal("False", run.Session["USE_WINDOWS_AUTH"]);
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Sytaria");
         }
     }
 }

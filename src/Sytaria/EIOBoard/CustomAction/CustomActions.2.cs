@@ -741,10 +741,7 @@ namespace Sytaria.EIOBoard.CustomAction
                         // Retry looks up the failed action by name and runs it again, so
                         // actionMethod must be the name of a public static method of this class
                         // taking only a Session. The retried run's result becomes this call's.
-                        if (typeof(CustomActions).GetMethod(actionMethod).Invoke(null, new Object[] { session }) is ActionResult retried)
-                        {
-                            result = retried;
-                        }
+                        result = (ActionResult)typeof(CustomActions).GetMethod(actionMethod).Invoke(null, new Object[] { session });
                         break;
                     case DialogResult.Cancel:
                         result = ActionResult.Failure;
