@@ -53,6 +53,14 @@ namespace RunCustomAction
         }
 
         /// <summary>
+        /// A session whose property table holds the properties given as NAME=VALUE.
+        /// </summary>
+        public static Session NewSession(string[] properties)
+        {
+            return new Session(properties.ToDictionary(p => p.Split('=')[0], p => p.Substring(p.IndexOf('=') + 1)));
+        }
+
+        /// <summary>
         /// Calls the library's public static [CustomAction] method of that name with the session.
         /// An exception thrown by the action is logged and fails it, as under the installer.
         /// </summary>
@@ -97,7 +105,7 @@ namespace RunCustomAction
         /// </summary>
         public string[] Run(string actionName, string[] properties)
         {
-            Session session = new Session(properties.ToDictionary(p => p.Split('=')[0], p => p.Substring(p.IndexOf('=') + 1)));
+            Session session = Program.NewSession(properties);
             ActionResult result = Program.Invoke(session, actionName);
             return new[] { "ActionResult=" + result }.Concat(session.PropertiesSet.Select(name => name + "=" + session[name])).ToArray();
         }

@@ -49,12 +49,7 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
 
         public static (ActionResult Result, Session Session) Run(string action, params string[] properties)
         {
-            Session session = new Session();
-            foreach (string property in properties)
-            {
-                int at = property.IndexOf('=');
-                session[property.Substring(0, at)] = property.Substring(at + 1);
-            }
+            Session session = RunCustomAction.Program.NewSession(properties);
             Dialogs.Clear();
             return (RunCustomAction.Program.Invoke(session, action), session);
         }
