@@ -222,10 +222,12 @@ namespace HelperLibrary
             set
             {
                 string sExceptionRec = String.Empty;
+                // A new exception replacing an earlier one drops the earlier one's cached string.
+                if (ex != null && ex != value)
+                    strExceptionRec = null;
                 ex = value;
                 // ex is assigned before StrExceptionRec is read because that getter formats
-                // this.Ex. A cached string from an earlier exception is kept, though, since the
-                // getter only rebuilds when the cache is empty.
+                // this.Ex.
                 sExceptionRec = this.StrExceptionRec;
                 if (ex != null)
                 {
@@ -353,13 +355,12 @@ namespace HelperLibrary
             switch (icon)
             {
                 case AdvMessageBoxIcon.Error:
-                    SystemSounds.Asterisk.Play();
-                    // The Error and Info sounds are crossed against their names: Error plays
-                    // Asterisk and Info plays Hand. Any other value, including one added to
-                    // AdvMessageBoxIcon later, falls back to Beep.
+                    SystemSounds.Hand.Play();
+                    // Any other value, including one added to AdvMessageBoxIcon later, falls back
+                    // to Beep.
                     break;
                 case AdvMessageBoxIcon.Info:
-                    SystemSounds.Hand.Play();
+                    SystemSounds.Asterisk.Play();
                     break;
                 case AdvMessageBoxIcon.Question:
                     SystemSounds.Question.Play();
@@ -423,13 +424,13 @@ namespace HelperLibrary
             // but it will be easier to make any changes
             // keeping this chunk of code unchanged
             pictureBox.Image = GetImage(icon);
-            // Here the footer is set after showMessage has already run inside the Ex setter.
-            // lbInfo therefore keeps the text without the footer, and the scroll bar choice was
-            // made on the shorter text.
             tbMessage.Text = msg;
             this.Title = Title;
             this.LogFilePath = LogFilePath;
             this.Icon = GetIcon(icon);
+            // showMessage runs again now that the footer is in, so lbInfo and the scroll bar
+            // choice follow the full text.
+            showMessage();
             PlaySound(icon);
         }
 
@@ -639,14 +640,14 @@ namespace HelperLibrary
                     else
                         this.CopyToClipboard(this.tbMessage.Text);
                 }
-                else if (e.KeyCode == Keys.Enter)
+                else if (e.KeyCode == Keys.Enter && sender is Button)
                 {
-                    // Enter and Escape both go to btn_Click with the key's sender. btn_Click casts
-                    // that sender to Button, so when the sender is the form itself the cast
-                    // throws, and the catch below shows the error instead of closing.
+                    // Enter and Escape go to btn_Click with the button that sent them. The form's
+                    // own preview of them, with the form as sender, leaves them to the focused
+                    // control.
                     this.btn_Click(sender, e);
                 }
-                else if (e.KeyCode == Keys.Escape)
+                else if (e.KeyCode == Keys.Escape && sender is Button)
                 {
                     this.btn_Click(sender, e);
                 }
