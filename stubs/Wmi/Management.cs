@@ -76,7 +76,7 @@ namespace System.Management
     /// <summary>
     /// The objects a query returned.
     /// </summary>
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> items;
 
@@ -88,6 +88,10 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return this.items.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 

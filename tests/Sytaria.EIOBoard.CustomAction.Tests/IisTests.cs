@@ -110,6 +110,7 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
             Assert.Equal("True", run.Session["ENABLE_DIR_BROWSING"]);
             Assert.Equal(root + "\\", run.Session["SITE_PATH"]);
             Assert.Contains("Virtual Directory : eio", run.Session["ACTION_PREVIEW"]);
+            Assert.DoesNotContain("Pass#1", run.Session["ACTION_PREVIEW"]);
             Assert.Equal(InstallState.Advertised, run.Session.Features["SQLServerExpress2_1"].RequestState);
             using (RegistryKey saved = Registry.CurrentUser.OpenSubKey(@"Software\Sytaria"))
             {
@@ -143,12 +144,21 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
             Assert.Equal("KEY-2", session["INSTALLATION_KEY"]);
             Assert.Equal("Acme", session["ORGANIZATION_NAME"]);
             Assert.Equal("Failed", session["INSTALLATION_KEY_VERIFIED"]);
+
+            // As a virtual directory the site does not end the search, and its own bindings count.
+            File.WriteAllText(ApplicationHost, File.ReadAllText(ApplicationHost).Replace("\"/WebService\"", "\"/EIOBoard/WebService\""));
+            session = TestHost.Run("InitializingParameters", "IS_UPGRADE=True", "IS_LATEST_INSTALLER=True", "SQL_SERVER_VERSION=2019", "APPDIR=" + appDir).Session;
+            Assert.Equal("rdoVirtualDirectory", session["WEB_SITE_LOCATION"]);
+            Assert.Equal("8080", session["TCP_PORT"]);
         }
 
         [Fact]
         public void InitializingParametersReportsAMissingDatabaseInRetryMsg()
         {
             string appDir = UpgradeSite("app17b", "UPG17B", false);
+            // The site's folder given as the default path without its leading character is still
+            // the new site at the default path.
+            File.WriteAllText(ApplicationHost, File.ReadAllText(ApplicationHost).Replace("\"" + appDir + @"\EIOBoard\WebService", "\"" + appDir.Substring(1) + @"\EIOBoard\WebService"));
 
             var run = TestHost.Run("InitializingParameters", "IS_UPGRADE=True", "IS_LATEST_INSTALLER=True", "SQL_SERVER_VERSION=2019", "APPDIR=" + appDir);
 
@@ -159,7 +169,8 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
 
         /// <summary>
         /// An installed site under APPDIR (its web.config naming database Board) in IIS as a new
-        /// site, and a running SQL Server instance, with database Board when asked; answers APPDIR.
+        /// site before another site, and a running SQL Server instance, with database Board when
+        /// asked; answers APPDIR.
         /// </summary>
         private static string UpgradeSite(string folder, string instance, bool withDatabase)
         {
@@ -168,7 +179,8 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
             File.WriteAllText(Path.Combine(appDir, "EIOBoard", "web.config"), "<configuration><appSettings><add key=\"SQLConnection\" value=\"Server=.\\" + instance + ";Database=Board;User ID=sa;Password=Pa55word\" /></appSettings></configuration>");
             WriteIis("<add name=\"DefaultAppPool\" />", "<site name=\"Board Site\" id=\"3\"><application path=\"/\"><virtualDirectory path=\"/\" physicalPath=\"" + appDir + "\" /></application>"
                 + "<application path=\"/WebService\"><virtualDirectory path=\"/\" physicalPath=\"" + appDir + @"\EIOBoard\WebService"" /></application>"
-                + "<bindings><binding protocol=\"http\" bindingInformation=\"*:8080:\" /><binding protocol=\"https\" bindingInformation=\"*:8443:\" /></bindings></site>");
+                + "<bindings><binding protocol=\"http\" bindingInformation=\"*:8080:\" /><binding protocol=\"https\" bindingInformation=\"*:8443:\" /></bindings></site>"
+                + "<site name=\"Other\" id=\"4\"><bindings><binding protocol=\"http\" bindingInformation=\"*:9090:\" /><binding protocol=\"https\" bindingInformation=\"*:9443:\" /></bindings></site>");
 
             string dir = Path.Combine(TestHost.StandInHome, "sqlserver", "local", instance);
             Directory.CreateDirectory(Path.Combine(dir, "Data"));

@@ -52,12 +52,17 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
         }
 
         [Fact]
-        public void ImportOfAMissingFileEndsInTheImportError()
+        public void ImportOfAMissingOrBrokenFileEndsInTheImportError()
         {
             string file = Path.Combine(TestHost.StandInHome, "missing.reg");
 
             Assert.Equal(ActionResult.Failure, TestHost.Run("ImportRegistryKey", "REG_KEY_FILE_PATH=" + file).Result);
             Assert.Contains("failed to import registry settings", Assert.Single(TestHost.Dialogs));
+
+            File.WriteAllText(file, "not a registry file");
+            Assert.Equal(ActionResult.Failure, TestHost.Run("ImportRegistryKey", "REG_KEY_FILE_PATH=" + file).Result);
+            Assert.Contains("reg.exe exited with code 1", Assert.Single(TestHost.Dialogs));
+            Assert.True(File.Exists(file));
         }
 
         [Fact]

@@ -39,6 +39,8 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
             var remote = TestHost.Run("isRemoteSQLInstance", "SQL_SERVER_NAME=dbhost", "DATABASE_USERNAME=sa", "DATABASE_PASSWORD=" + Password);
             Assert.Equal(ActionResult.Success, remote.Result);
             Assert.Equal("True", remote.Session["IS_REMOTE_SQL_INSTANCE"]);
+            Assert.Equal("True", TestHost.Run("isRemoteSQLInstance", "SQL_SERVER_NAME=dbhost", "USE_WINDOWS_AUTH=True").Session["IS_REMOTE_SQL_INSTANCE"]);
+            Assert.Equal("Passed", TestHost.Run("VerifySourceSqlConnectoinInfo", "SQL_SERVER_NAME=" + server, "DATABASE_NAME=EIO", "USE_WINDOWS_AUTH=True", "SHARED_BACKUP_DIRECTORY=" + TestHost.StandInHome).Session["VALID_SOURCE_SQL_CONNECTION"]);
         }
 
         [Fact]
@@ -87,6 +89,7 @@ namespace Sytaria.EIOBoard.CustomAction.Tests
 
             Session backup = TestHost.Run("BackupDatabase", source).Session;
             Assert.True(File.Exists(backup["DATABASE_BACKUP_FILE_PATH"]));
+            Assert.Equal(ActionResult.Failure, TestHost.Run("BackupDatabase", source.Select(p => p.Replace("=EIO", "=Missing")).ToArray()).Result);
 
             var silent = TestHost.Run("SilentBackupProcess", source.Concat(new[] { "EIOBOARD=" + site + "\\" }).ToArray());
             Assert.Equal(ActionResult.Success, silent.Result);

@@ -524,9 +524,8 @@ namespace Sytaria.EIOBoard.CustomAction
                     preview.AppendLine("      SQL Server Name : " + session["SQL_SERVER_NAME"]);
                     preview.AppendLine("      Database Name : " + session["DATABASE_NAME"]);
                     preview.AppendLine("      User ID : " + session["DATABASE_USERNAME"]);
-                    // The password is written in plain text into the summary and into
-                    // ACTION_PREVIEW.
-                    preview.AppendLine("      Password : " + session["DATABASE_PASSWORD"]);
+                    // The password is masked in the summary and in ACTION_PREVIEW.
+                    preview.AppendLine("      Password : ********");
 
                     preview.AppendLine(Environment.NewLine);
 

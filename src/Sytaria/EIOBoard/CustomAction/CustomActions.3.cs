@@ -554,7 +554,8 @@ namespace Sytaria.EIOBoard.CustomAction
             string actionMethod = "CheckEIOBoardInstalled";
             UpdateLog(session, actionMethod, HelperLibrary.MessageType.CustomActionStart);
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(sql);
-            IEnumerable<ManagementObject> items = searcher.Get().Cast<ManagementObject>().Select(item => item);
+            ManagementObjectCollection results = searcher.Get();
+            IEnumerable<ManagementObject> items = results.Cast<ManagementObject>().Select(item => item);
 
             if (items.Count() > 0)
             {
@@ -585,6 +586,8 @@ namespace Sytaria.EIOBoard.CustomAction
                 session["INSTALLED_LOCATION"] = "{}";
                 isInstalled = false;
             }
+            results.Dispose();
+            searcher.Dispose();
             UpdateLog(session, actionMethod, HelperLibrary.MessageType.CustomActionEnd);
             return isInstalled;
         }

@@ -342,7 +342,7 @@ namespace Sytaria.EIOBoard.CustomAction
                                     }
                                     else
                                     {
-                                        if (defaultWebAppPath.Equals(siteLocation) || (siteLocation.Replace(defaultWebAppPath.Skip(1).ToString(), string.Empty).Length).Equals(0))
+                                        if (defaultWebAppPath.Equals(siteLocation) || (siteLocation.Replace(defaultWebAppPath.Substring(1), string.Empty).Length).Equals(0))
                                         {
                                             webSiteType = "new";
                                         }
@@ -355,19 +355,22 @@ namespace Sytaria.EIOBoard.CustomAction
                             }
                         }
 
-                        // The bindings are read for every site visited, not only the matching one.
-                        // After the loop, they hold the values from the last site processed.
-                        foreach (Microsoft.Web.Administration.Binding binding in site.Bindings)
+                        // The bindings are read only from the matching site, so after the loop they
+                        // hold the values of the site in webSite.
+                        if (site.Name.Equals(webSite))
                         {
-                            if (binding.Protocol.Equals("http"))
+                            foreach (Microsoft.Web.Administration.Binding binding in site.Bindings)
                             {
-                                httpBindInfo = binding.BindingInformation;
-                                log.AppendLine("\\tBind Info: (HTTP)" + binding.BindingInformation);
-                            }
-                            else if (binding.Protocol.Equals("https"))
-                            {
-                                httpsBindInfo = binding.BindingInformation;
-                                log.AppendLine("\\tBind Info: (HTTPS)" + binding.BindingInformation);
+                                if (binding.Protocol.Equals("http"))
+                                {
+                                    httpBindInfo = binding.BindingInformation;
+                                    log.AppendLine("\\tBind Info: (HTTP)" + binding.BindingInformation);
+                                }
+                                else if (binding.Protocol.Equals("https"))
+                                {
+                                    httpsBindInfo = binding.BindingInformation;
+                                    log.AppendLine("\\tBind Info: (HTTPS)" + binding.BindingInformation);
+                                }
                             }
                         }
 
@@ -754,9 +757,9 @@ namespace Sytaria.EIOBoard.CustomAction
                                     session.DoAction("UninstallSQLServer");
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception e)
                             {
-
+                                UpdateLog(session, methodName, HelperLibrary.MessageType.SkipErrorMsg, e);
                             }
                         }
                         finally

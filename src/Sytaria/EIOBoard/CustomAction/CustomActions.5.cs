@@ -873,9 +873,9 @@ namespace Sytaria.EIOBoard.CustomAction
         [CustomAction]
         public static ActionResult isRemoteSQLInstance(Session session)
         {
-            // Always passes false for Windows authentication, so this entry point uses the SQL
-            // login from the session.
-            Helper helper = GetHelperInstance(session, session["SQL_SERVER_NAME"], false, session["DATABASE_USERNAME"], session["DATABASE_PASSWORD"], session["DATABASE_NAME"], string.Empty);
+            // Windows authentication follows USE_WINDOWS_AUTH, as in TestSqlConnection.
+            bool isWindowsAuth = !string.IsNullOrEmpty(session["USE_WINDOWS_AUTH"]) && Convert.ToBoolean(session["USE_WINDOWS_AUTH"]);
+            Helper helper = GetHelperInstance(session, session["SQL_SERVER_NAME"], isWindowsAuth, session["DATABASE_USERNAME"], session["DATABASE_PASSWORD"], session["DATABASE_NAME"], string.Empty);
             return isRemoteSQLInstance(session, helper);
         }
 

@@ -196,8 +196,7 @@ namespace Sytaria.EIOBoard.CustomAction
         {
             RegistryKey regKey = null;
 
-            // The probe opens the key writable, so a key that cannot be opened for writing raises
-            // a wrapped exception instead of returning false.
+            // The probe opens the key read-only; the key itself is then opened as writable asks.
             if (isRegistryKeyExists(key, hive, RegistryView.Registry32))
             {
                 regKey = GetRegistryKey(key, hive, RegistryView.Registry32, writable);
@@ -307,7 +306,7 @@ namespace Sytaria.EIOBoard.CustomAction
             {
                 if (baseKey != null)
                 {
-                    using (RegistryKey regKey = GetRegistryKey(baseKey, key, true))
+                    using (RegistryKey regKey = GetRegistryKey(baseKey, key, false))
                     {
                         value = GetRegistryKeyValue(regKey, name);
                     }
@@ -505,11 +504,19 @@ namespace Sytaria.EIOBoard.CustomAction
 
                     // Waits for reg.exe to finish so the file is not deleted while it is still
                     // being read.
-                    proc = System.Diagnostics.Process.Start("reg.exe", args);
+                    proc.StartInfo.FileName = "reg.exe";
+                    proc.StartInfo.Arguments = args;
+                    proc.Start();
 
                     if (proc != null)
                     {
                         proc.WaitForExit();
+                    }
+
+                    // A failed import keeps the file, for the manual import that the error names.
+                    if (proc.ExitCode != 0)
+                    {
+                        return ShowErrorOnImportingRegistryKey(session, actionMethod, string.Format("reg.exe exited with code {0}", proc.ExitCode));
                     }
 
                     // The file is deleted after the import, so each saved registry file is
@@ -555,7 +562,7 @@ namespace Sytaria.EIOBoard.CustomAction
         /// <summary>
         /// The probe key is opened and disposed straight away. Only its existence is reported.
         /// </summary>
-        public static bool isRegistryKeyExists(RegistryKey baseKey, string key, bool writable = true)
+        public static bool isRegistryKeyExists(RegistryKey baseKey, string key, bool writable = false)
         {
             bool isRegKeyExist = false;
 
@@ -651,13 +658,14 @@ namespace Sytaria.EIOBoard.CustomAction
                         }
                         if (!string.IsNullOrEmpty(session["IP_ADDRESS"]) || !string.IsNullOrEmpty(session["SSL_PORT"]) || !string.IsNullOrEmpty(session["TCP_PORT"]))
                         {
-                            // Any unset part falls back to "*", "1" or "801".
+                            // Any unset (empty) part falls back to "*", "1" or "801".
                             // GetSettingsFromRegistry recognises the 1/801 pair as unset and skips
                             // it.
-                            SetValueForRegistryKey(regKey, "SiteBindings", string.Format("{0}:{1}:{2}", session["IP_ADDRESS"] ?? "*", session["SSL_PORT"] ?? "1", session["TCP_PORT"] ?? "801"));
+                            SetValueForRegistryKey(regKey, "SiteBindings", string.Format("{0}:{1}:{2}", string.IsNullOrEmpty(session["IP_ADDRESS"]) ? "*" : session["IP_ADDRESS"], string.IsNullOrEmpty(session["SSL_PORT"]) ? "1" : session["SSL_PORT"], string.IsNullOrEmpty(session["TCP_PORT"]) ? "801" : session["TCP_PORT"]));
                         }
                     }
                     regKey.Close();
+                    isDone = true;
                 }
             }
 
@@ -786,12 +794,15 @@ namespace Sytaria.EIOBoard.CustomAction
 
             // The property name is placed directly into the WQL text. The result is null when the
             // query returns no rows.
-            return new ManagementObjectSearcher(
-              string.Format("SELECT {0} FROM Win32_OperatingSystem", prop))
-              .Get()
-              .Cast<ManagementObject>()
-              .Select(x => (string)x.GetPropertyValue(string.Format("{0}", prop)))
-              .FirstOrDefault();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+              string.Format("SELECT {0} FROM Win32_OperatingSystem", prop)))
+            using (ManagementObjectCollection results = searcher.Get())
+            {
+                return results
+                  .Cast<ManagementObject>()
+                  .Select(x => (string)x.GetPropertyValue(string.Format("{0}", prop)))
+                  .FirstOrDefault();
+            }
 
         }
 

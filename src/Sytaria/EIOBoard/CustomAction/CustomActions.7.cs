@@ -404,8 +404,8 @@ namespace Sytaria.EIOBoard.CustomAction
         }
 
         /// <summary>
-        /// Returns Success even when the backup fails; failures are only logged, and
-        /// DATABASE_BACKUP_FILE_PATH is set only when the backup worked.
+        /// A failed backup returns the error dialog's result, and DATABASE_BACKUP_FILE_PATH is set
+        /// only when the backup worked.
         /// </summary>
         static ActionResult BackupDatabaseExtn(Session session, SQLBackup sqlBackUpInfo)
         {
@@ -453,18 +453,18 @@ namespace Sytaria.EIOBoard.CustomAction
                     }
                     else
                     {
-                        UpdateLog(session, methodName, MessageType.ErrorMsg, helper.ErrorMessage, helper.Exception);
+                        result = UpdateLog(session, methodName, MessageType.ErrorMsg, helper.ErrorMessage, helper.Exception);
                     }
                 }
                 else
                 {
-                    UpdateLog(session, methodName, MessageType.ErrorMsg, "Database does not exist");
+                    result = UpdateLog(session, methodName, MessageType.ErrorMsg, "Database does not exist");
                 }
 
             }
             catch (Exception ex)
             {
-                UpdateLog(session, methodName, MessageType.ErrorMsg, ex);
+                result = UpdateLog(session, methodName, MessageType.ErrorMsg, ex);
             }
 
             UpdateLog(session, methodName, MessageType.CustomActionEnd);

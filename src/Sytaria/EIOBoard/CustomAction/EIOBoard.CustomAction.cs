@@ -311,9 +311,9 @@ namespace Sytaria.EIOBoard.CustomAction
             bool sourceConnSuccess = false;
             string message = string.Empty;
 
-            // Windows authentication is always off here: the source connection is always tested
-            // with SQL credentials, whatever USE_WINDOWS_AUTH says.
-            Helper helper = GetHelperInstance(session, session["SQL_SERVER_NAME"], false, session["DATABASE_USERNAME"], session["DATABASE_PASSWORD"], session["DATABASE_NAME"], string.Empty);
+            // Windows authentication follows USE_WINDOWS_AUTH, as in TestSqlConnection.
+            bool isWindowsAuth = !string.IsNullOrEmpty(session["USE_WINDOWS_AUTH"]) && Convert.ToBoolean(session["USE_WINDOWS_AUTH"]);
+            Helper helper = GetHelperInstance(session, session["SQL_SERVER_NAME"], isWindowsAuth, session["DATABASE_USERNAME"], session["DATABASE_PASSWORD"], session["DATABASE_NAME"], string.Empty);
             string testDir = session["SHARED_BACKUP_DIRECTORY"];
             if (helper.TestConnection())
             {
@@ -481,6 +481,7 @@ namespace Sytaria.EIOBoard.CustomAction
                         hasVersion = true;
                     }
                 }
+                keyObj.Close();
             }
             if (!hasVersion)
             {
@@ -488,6 +489,7 @@ namespace Sytaria.EIOBoard.CustomAction
                 if (keyObj != null)
                 {
                     hasVersion = true;
+                    keyObj.Close();
                 }
             }
             return hasVersion;
@@ -760,8 +762,8 @@ namespace Sytaria.EIOBoard.CustomAction
                 data = GetRegistryKeyValue(keyObj, "DBPassword");
                 if (data != null)
                 {
-                    // A DBPassword already encrypted to byte[] by EncryptValuesInRegistry would
-                    // come back here as the type name from ToString, not the password.
+                    // A DBPassword encrypted by EncryptValuesInRegistry comes back already
+                    // decrypted by GetRegistryKeyValue.
                     rgEntry.DBPassword = data.ToString();
                 }
                 data = GetRegistryKeyValue(keyObj, "DBBackupLocation");

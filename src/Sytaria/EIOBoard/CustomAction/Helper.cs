@@ -9,6 +9,7 @@ using Microsoft.SqlServer.Management.Common;
 using System.IO;
 using System.Security.Principal;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Management;
 using Microsoft.Deployment.WindowsInstaller;
 
@@ -138,20 +139,25 @@ namespace Sytaria.EIOBoard.CustomAction
                                 scTemp.Start();
                                 Thread.Sleep(5000);
                                 scTemp.Refresh();
-                                // If Still Server not even started
-                                if (scTemp.Status.Equals(ServiceControllerStatus.StartPending))
+                                // A service that is running by now needs no message and no
+                                // further wait.
+                                if (!scTemp.Status.Equals(ServiceControllerStatus.Running))
                                 {
-                                    message = string.Format("SQL Server Service [{0}] is starting now.{1}Please wait for few second(s)", SQLService, Environment.NewLine);
+                                    // If Still Server not even started
+                                    if (scTemp.Status.Equals(ServiceControllerStatus.StartPending))
+                                    {
+                                        message = string.Format("SQL Server Service [{0}] is starting now.{1}Please wait for few second(s)", SQLService, Environment.NewLine);
+                                    }
+                                    else
+                                    {
+                                    message = string.Format("SQL Server Service [{0}] is not running.{1}Installer is starting it now. Please wait for few second(s)", SQLService, Environment.NewLine);
+                                    }
+                                    MessageBox.Show(message,
+                                        string.Format("SQL Server Service [{0}]", SQLService),
+                                         MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
+                                    Thread.Sleep(10000);
+                                    scTemp.Refresh();
                                 }
-                                else
-                                {
-                                message = string.Format("SQL Server Service [{0}] is not running.{1}Installer is starting it now. Please wait for few second(s)", SQLService, Environment.NewLine);
-                                }
-                                MessageBox.Show(message,
-                                    string.Format("SQL Server Service [{0}]", SQLService),
-                                     MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
-                                Thread.Sleep(10000);
-                                scTemp.Refresh();
                             }
                             // After SQL Server Service is up and running
                             if (!scTemp.Status.Equals(ServiceControllerStatus.Running))
@@ -512,6 +518,7 @@ namespace Sytaria.EIOBoard.CustomAction
             // The progress total is 100 because the restore PercentComplete handler reports
             // percentages.
             ResetProgressBar(100);
+            restorePercent = 0;
             try
             {
                 Server server = GetServer();
@@ -568,10 +575,16 @@ namespace Sytaria.EIOBoard.CustomAction
         /// <param name="e">PercentCompleteEventArgs</param>
         private void restore_PercentComplete(object sender, PercentCompleteEventArgs e)
         {
-            // SMO raises this at intervals with the cumulative percent, which is passed to
-            // IncrementProgressBar.
-            IncrementProgressBar(e.Percent);
+            // SMO raises this at intervals with the cumulative percent; the bar advances by the
+            // part that is new since the last report.
+            IncrementProgressBar(e.Percent - restorePercent);
+            restorePercent = e.Percent;
         }
+
+        /// <summary>
+        /// The restore's percent complete at its last report
+        /// </summary>
+        private int restorePercent;
 
         /// <summary>
         /// Method to return server instance
@@ -915,9 +928,9 @@ namespace Sytaria.EIOBoard.CustomAction
         {
             if (!strCon.Equals("{}"))
             {
-                // Plain substring replacement, so any "server", "database", "uid" or "pwd" text
-                // inside values is also replaced; the match is case sensitive.
-                strCon = strCon.Replace("server", "Data Source").Replace("database", "Initial Catalog").Replace("uid", "User ID").Replace("pwd", "Password");
+                // Only keys are replaced, at the start or after a ";" and before "=", so values are
+                // kept; the match is case sensitive.
+                strCon = Regex.Replace(strCon, @"(?<=(^|;)\s*)(server|database|uid|pwd)(?=\s*=)", key => key.Value == "server" ? "Data Source" : key.Value == "database" ? "Initial Catalog" : key.Value == "uid" ? "User ID" : "Password");
             }
             return strCon;
         }
