@@ -38,10 +38,10 @@ namespace Sytaria.EIOBoard.CustomAction
                 HelperLibrary.Dialog curDlg = HelperLibrary.Dialog.UnknownDlg;
 
                 // Get Current Dialog
-                object dlgNames = Enum.Parse(curDlg.GetType(), session["CURRENT_DLG"]);
-                if (dlgNames is HelperLibrary.Dialog)
+                object parsedDlg = Enum.Parse(curDlg.GetType(), session["CURRENT_DLG"]);
+                if (parsedDlg is HelperLibrary.Dialog)
                 {
-                    curDlg = (HelperLibrary.Dialog)dlgNames;
+                    curDlg = (HelperLibrary.Dialog)parsedDlg;
                 }
 
                 // Get Next Dialog based on the Current dialog
@@ -280,15 +280,14 @@ namespace Sytaria.EIOBoard.CustomAction
             UpdateLog(session, actionMethod, HelperLibrary.MessageType.CustomActionStart);
             try
             {
-                HelperLibrary.Dialog prevDlg = HelperLibrary.Dialog.UnknownDlg;
-                prevDlg = HelperLibrary.Dialog.UnknownDlg;
+                HelperLibrary.Dialog curDlg = HelperLibrary.Dialog.UnknownDlg;
 
                 // An empty history is treated as being at the start, and the else branch below
                 // resets to the welcome page.
                 if (session["DLG_SEQUENCE"].Length > 0)
                 {
                     Boolean goPrev = false;
-                    object dlgNames;
+                    object parsedDlg;
                     String[] dlgSequence = session["DLG_SEQUENCE"].Split(';');
 
                     if (dlgSequence.Length > 0)
@@ -296,17 +295,17 @@ namespace Sytaria.EIOBoard.CustomAction
                         // The last entry is the current page. It is parsed only to check that it
                         // is a known Dialog before any history is popped. An unknown name throws,
                         // and the catch logs it.
-                        dlgNames = Enum.Parse(prevDlg.GetType(), dlgSequence[dlgSequence.Length - 1]);
-                        if (dlgNames is HelperLibrary.Dialog)
+                        parsedDlg = Enum.Parse(curDlg.GetType(), dlgSequence[dlgSequence.Length - 1]);
+                        if (parsedDlg is HelperLibrary.Dialog)
                         {
-                            prevDlg = (HelperLibrary.Dialog)dlgNames;
+                            curDlg = (HelperLibrary.Dialog)parsedDlg;
                         }
 
-                        if (prevDlg != HelperLibrary.Dialog.UnknownDlg)
+                        if (curDlg != HelperLibrary.Dialog.UnknownDlg)
                         {
                             // This temporary value is overwritten two lines below, after the
                             // current page is dropped.
-                            session["GO_TO_DLG"] = prevDlg.ToString();
+                            session["GO_TO_DLG"] = curDlg.ToString();
                             goPrev = true;
                             if (goPrev)
                             {
@@ -706,7 +705,7 @@ namespace Sytaria.EIOBoard.CustomAction
             try
             {
                 DialogResult dialogResult;
-                String cationMsg = String.Empty, dialogHeader = String.Empty;
+                String captionMsg = String.Empty, dialogHeader = String.Empty;
 
                 bool isNetEx = false;
 
@@ -724,14 +723,14 @@ namespace Sytaria.EIOBoard.CustomAction
 
                 // The log path is shown as the dialog header, so the user can find the full log.
                 dialogHeader = session["LOG_FULL_PATH"];
-                cationMsg = msgType.Equals(HelperLibrary.MessageType.ErrorMsg) || msgType.Equals(HelperLibrary.MessageType.ErrorMsgWithIgnore) || msgType.Equals(HelperLibrary.MessageType.ErrorMsgWithNoAction) ?
+                captionMsg = msgType.Equals(HelperLibrary.MessageType.ErrorMsg) || msgType.Equals(HelperLibrary.MessageType.ErrorMsgWithIgnore) || msgType.Equals(HelperLibrary.MessageType.ErrorMsgWithNoAction) ?
                     String.Format("Custom Action [{0}] failed!", actionMethod) : String.Format("Custom Action [{0}]", actionMethod);
-                cationMsg = String.Format("Sytaria Workplace Server Installer: {0}", cationMsg);
+                captionMsg = String.Format("Sytaria Workplace Server Installer: {0}", captionMsg);
 
                 if (exception != null)                {
-					dialogResult = AdvMessageBoxExt.Show(exception, cationMsg, msgType, dialogHeader);
+					dialogResult = AdvMessageBoxExt.Show(exception, captionMsg, msgType, dialogHeader);
 				} else {
-					dialogResult = AdvMessageBoxExt.Show(String.Format("Info: {0}", errMsg), cationMsg, msgType, dialogHeader);
+					dialogResult = AdvMessageBoxExt.Show(String.Format("Info: {0}", errMsg), captionMsg, msgType, dialogHeader);
 				}
 
                 switch (dialogResult)
@@ -858,7 +857,7 @@ namespace Sytaria.EIOBoard.CustomAction
             Boolean installedFromSQlExpress = false;
 
             String bootstrapPath = "{}";
-            String BoostrapReleaseFullPath = logDetailsPath;
+            String bootstrapReleaseFullPath = logDetailsPath;
 
             String sqlServerVersion = GetSQLVersionNo(version).ToString();
 
@@ -924,11 +923,11 @@ namespace Sytaria.EIOBoard.CustomAction
                                 String lastDirCreated = GetLastCreatedDirectory(bootstrapPath);
                                 if (!String.IsNullOrEmpty(lastDirCreated))
                                 {
-                                    BoostrapReleaseFullPath = String.Format(@"{0}\{1}\Detail.txt", bootstrapPath, lastDirCreated);
+                                    bootstrapReleaseFullPath = String.Format(@"{0}\{1}\Detail.txt", bootstrapPath, lastDirCreated);
 
-                                    if (File.Exists(BoostrapReleaseFullPath))
+                                    if (File.Exists(bootstrapReleaseFullPath))
                                     {
-                                        logDetailsPath = BoostrapReleaseFullPath;
+                                        logDetailsPath = bootstrapReleaseFullPath;
                                     }
                                 }
                             }
@@ -948,41 +947,38 @@ namespace Sytaria.EIOBoard.CustomAction
         /// </summary>
         public static String GetInstallLogDefaultPath(String version, String Platform)
         {
-            String msg, txt1, txt2, logDetailsPath;
+            String logPath, x86LogDir, x64LogDir, logDetailsPath;
             String sqlServerVersion = GetSQLVersionNo(version).ToString();
 
-            logDetailsPath = msg = "{}";
+            logDetailsPath = logPath = "{}";
             String newVersionLogFileDir = String.Empty;
 
-            txt2 = String.Empty;
-            txt1 = txt2;
-
             // The paths assume Windows is on drive C with the default Program Files locations.
-            txt1 = String.Format(@"C:\Program Files (x86)\Microsoft SQL Server\{0}0\Setup Bootstrap\Log", sqlServerVersion);
-            txt2 = String.Format(@"C:\Program Files\Microsoft SQL Server\{0}0\Setup Bootstrap\Log", sqlServerVersion);
+            x86LogDir = String.Format(@"C:\Program Files (x86)\Microsoft SQL Server\{0}0\Setup Bootstrap\Log", sqlServerVersion);
+            x64LogDir = String.Format(@"C:\Program Files\Microsoft SQL Server\{0}0\Setup Bootstrap\Log", sqlServerVersion);
 
             try
             {
-                if (Directory.Exists(txt2))
+                if (Directory.Exists(x64LogDir))
                 {
-                    msg = txt2;
+                    logPath = x64LogDir;
                 }
-                else if (Directory.Exists(txt1))
+                else if (Directory.Exists(x86LogDir))
                 {
-                    msg = txt1;
+                    logPath = x86LogDir;
                 }
 
                 // Get Current Dir
-                if (Directory.Exists(msg))
+                if (Directory.Exists(logPath))
                 {
-                    newVersionLogFileDir = GetLastCreatedDirectory(msg);
+                    newVersionLogFileDir = GetLastCreatedDirectory(logPath);
                     if (!String.IsNullOrEmpty(newVersionLogFileDir))
                     {
-                        msg = String.Format(@"{0}\{1}\Detail.txt", msg, newVersionLogFileDir);
+                        logPath = String.Format(@"{0}\{1}\Detail.txt", logPath, newVersionLogFileDir);
 
-                        if (File.Exists(msg))
+                        if (File.Exists(logPath))
                         {
-                            logDetailsPath = msg;
+                            logDetailsPath = logPath;
                         }
                     }
                 }

@@ -262,14 +262,14 @@ namespace Sytaria.EIOBoard.CustomAction
 
             bool valid = true;
             string message = string.Empty;
-            string ports = session["TCP_PORT"];
+            string tcpPort = session["TCP_PORT"];
             string sslPort = session["SSL_PORT"];
             string isUpgrade = session["IS_UPGRADE"];
             // Convert.ToBoolean accepts only "True" or "False" in any case and throws on other
             // non-empty text.
             bool isUpgradeTrue = !string.IsNullOrEmpty(isUpgrade) && Convert.ToBoolean(isUpgrade);
 
-            if (string.IsNullOrEmpty(ports))
+            if (string.IsNullOrEmpty(tcpPort))
             {
                 message = "TCP Port cannot be empty.";
                 valid = false;
@@ -278,7 +278,7 @@ namespace Sytaria.EIOBoard.CustomAction
             {
                 int port;
 
-                if (int.TryParse(ports, out port))
+                if (int.TryParse(tcpPort, out port))
                 {
                     if (port < 1 || port > 65535)
                     {
@@ -419,9 +419,7 @@ namespace Sytaria.EIOBoard.CustomAction
             ConfigProperty configProperty = new ConfigProperty();
             if (configSec != null && configSec[configInfo.attribute] != null)
             {
-                string lSectName = configInfo.sectionName.ToLower();
-
-                switch (lSectName)
+                switch (configInfo.sectionName.ToLower())
                 {
                     case "handlers":
                         // The initial 1 is overwritten by TryParse, which sets 0 on failure; the
@@ -573,22 +571,22 @@ namespace Sytaria.EIOBoard.CustomAction
         /// <summary>
         /// The three properties are cleared first so flags from an earlier call do not remain.
         /// </summary>
-        private static void SetAccessPolicy(Session session, string _accessPolicy)
+        private static void SetAccessPolicy(Session session, string accessPolicyText)
         {
             // An unparsable value becomes 0 from TryParse and, like any combination not listed,
             // falls to the default of Read only.
-            int sAccessPolicy = 1;
+            int accessPolicy = (int)HelperLibrary.SiteAccessPolicy.Read;
 
             session["LA_READ"] = "";
             session["LA_SCRIPT"] = "";
             session["LA_EXECUTE"] = "";
 
-            if (!string.IsNullOrEmpty(_accessPolicy))
+            if (!string.IsNullOrEmpty(accessPolicyText))
             {
-                int.TryParse(_accessPolicy, out sAccessPolicy);
+                int.TryParse(accessPolicyText, out accessPolicy);
             }
 
-            switch ((HelperLibrary.SiteAccessPolicy)sAccessPolicy)
+            switch ((HelperLibrary.SiteAccessPolicy)accessPolicy)
             {
                 case HelperLibrary.SiteAccessPolicy.Execute:
                     session["LA_EXECUTE"] = "Execute,";
@@ -667,15 +665,15 @@ namespace Sytaria.EIOBoard.CustomAction
                 {
                     string siteName = session["SITE_NAME"];
                     // An unknown site leaves all binding properties untouched.
-                    Site Web = serverManager.Sites[siteName];
-                    if (Web == null)
+                    Site site = serverManager.Sites[siteName];
+                    if (site == null)
                     {
                         return;
                     }
 
                     // With several bindings of the same protocol, the last one read sets the
                     // properties.
-                    foreach (Binding bind in Web.Bindings)
+                    foreach (Binding bind in site.Bindings)
                     {
                         string _ipAddress = CustomActions.ExtractBindingInfo(bind.BindingInformation, "IPADDRESS");
                         // An empty IP from the binding leaves IP_ADDRESS unchanged, so a previous
@@ -702,13 +700,13 @@ namespace Sytaria.EIOBoard.CustomAction
                             {
                                 session["CERT_STORE"] = bind.CertificateStoreName;
                             }
-                            byte[] sBytes = bind.CertificateHash;
+                            byte[] certificateHash = bind.CertificateHash;
 
-                            if (sBytes != null)
+                            if (certificateHash != null)
                             {
                                 // The certificate hash is stored as hex with no dashes, for
                                 // example bytes 0A 1B become "0A1B".
-                                session["CERT_HASH"] = BitConverter.ToString(sBytes).Replace("-", "");
+                                session["CERT_HASH"] = BitConverter.ToString(certificateHash).Replace("-", "");
                                 session["HAS_VALID_CERTIFICATE"] = CustomActions.TRUE;
                             }
                         }
