@@ -306,7 +306,7 @@ namespace Sytaria.EIOBoard.CustomAction
                 string siteLocation = string.Empty;
                 string httpBindInfo = string.Empty;
                 string httpsBindInfo = string.Empty;
-                string nSite = string.Empty;
+                string appPathPrefix = string.Empty;
 
                 log.AppendLine("defaultWebAppPath :" + defaultWebAppPath);
                 using (ServerManager serverManager = new ServerManager())
@@ -323,22 +323,22 @@ namespace Sytaria.EIOBoard.CustomAction
 
                             if (app.Path.Contains("/WebService"))
                             {
-                                foreach (VirtualDirectory virtdir in app.VirtualDirectories)
+                                foreach (VirtualDirectory virtualDirectory in app.VirtualDirectories)
                                 {
-                                    log.AppendLine("\t\tVirtual Phy Path: " + virtdir.PhysicalPath);
+                                    log.AppendLine("\t\tVirtual Phy Path: " + virtualDirectory.PhysicalPath);
 
                                     webSite = site.Name;
-                                    siteLocation = Helper.FixWebSitePath(virtdir.PhysicalPath);
-                                    // For an app path such as "/EIOBoard/WebService", nSite is
+                                    siteLocation = Helper.FixWebSitePath(virtualDirectory.PhysicalPath);
+                                    // For an app path such as "/EIOBoard/WebService", appPathPrefix is
                                     // "/EIOBoard" and the virtual directory name becomes
                                     // "EIOBoard".
-                                    nSite = app.Path.Substring(0, app.Path.IndexOf("/WebService"));
+                                    appPathPrefix = app.Path.Substring(0, app.Path.IndexOf("/WebService"));
 
-                                    if (!string.IsNullOrEmpty(nSite))
+                                    if (!string.IsNullOrEmpty(appPathPrefix))
                                     {
-                                        log.AppendLine("\t\tVirtual Directory: " + nSite);
+                                        log.AppendLine("\t\tVirtual Directory: " + appPathPrefix);
                                         webSiteType = "virtDir";
-                                        virtDir = nSite.Substring(1);
+                                        virtDir = appPathPrefix.Substring(1);
                                     }
                                     else
                                     {
@@ -432,16 +432,16 @@ namespace Sytaria.EIOBoard.CustomAction
                         {
                             if (httpBindInfo.Length > 2)
                             {
-                                string ipAddr1 = ExtractBindingInfo(httpBindInfo, "IPADDRESS");
-                                if (!string.IsNullOrEmpty(ipAddr1))
+                                string httpIpAddress = ExtractBindingInfo(httpBindInfo, "IPADDRESS");
+                                if (!string.IsNullOrEmpty(httpIpAddress))
                                 {
-                                    session["IP_ADDRESS_HTTP"] = ipAddr1;
+                                    session["IP_ADDRESS_HTTP"] = httpIpAddress;
                                 }
 
-                                string portNo1 = ExtractBindingInfo(httpBindInfo, "PORT");
-                                if (!string.IsNullOrEmpty(portNo1))
+                                string httpPort = ExtractBindingInfo(httpBindInfo, "PORT");
+                                if (!string.IsNullOrEmpty(httpPort))
                                 {
-                                    session["TCP_PORT"] = portNo1;
+                                    session["TCP_PORT"] = httpPort;
                                 }
                             }
 
@@ -452,17 +452,17 @@ namespace Sytaria.EIOBoard.CustomAction
                                 // overwritten.
                                 if (string.IsNullOrEmpty(session["IP_ADDRESS"]))
                                 {
-                                    string ipAddr2 = ExtractBindingInfo(httpsBindInfo, "IPADDRESS");
-                                    if (!string.IsNullOrEmpty(ipAddr2))
+                                    string httpsIpAddress = ExtractBindingInfo(httpsBindInfo, "IPADDRESS");
+                                    if (!string.IsNullOrEmpty(httpsIpAddress))
                                     {
-                                        session["IP_ADDRESS"] = ipAddr2;
+                                        session["IP_ADDRESS"] = httpsIpAddress;
                                     }
                                 }
 
-                                string portNo2 = ExtractBindingInfo(httpsBindInfo, "PORT");
-                                if (!string.IsNullOrEmpty(portNo2))
+                                string httpsPort = ExtractBindingInfo(httpsBindInfo, "PORT");
+                                if (!string.IsNullOrEmpty(httpsPort))
                                 {
-                                    session["SSL_PORT"] = portNo2;
+                                    session["SSL_PORT"] = httpsPort;
                                 }
                             }
                         }
@@ -711,8 +711,7 @@ namespace Sytaria.EIOBoard.CustomAction
 
                 Helper helper = GetHelperInstance(session);
                 string sqlVersion = session["SOURCE_SQL_SERVER_VERSION"];
-                string state = string.Format("Uninstalling SQL Server {0}", sqlVersion);
-                helper.StatusMessage(state);
+                helper.StatusMessage(string.Format("Uninstalling SQL Server {0}", sqlVersion));
 
                 // When a reboot is pending, the uninstall is not tried at all.
                 if (isPendingReboot(session))

@@ -185,7 +185,7 @@ namespace Sytaria.EIOBoard.CustomAction
         /// Stores the caption and text in session properties for the UI to show, and only logs
         /// here. SuppressErrorMsg still goes through ShowErrorDialog inside UpdateLog.
         /// </summary>
-        public static void ShowFileAcccessError(Session session, string actionMethod, string caption, string message)
+        public static void ShowFileAccessError(Session session, string actionMethod, string caption, string message)
         {
             session["LAST_MESSAGE_HEADER"] = caption;
             session["LAST_MESSAGE_TEXT"] = message;
@@ -193,7 +193,7 @@ namespace Sytaria.EIOBoard.CustomAction
             UpdateLog(session, actionMethod, HelperLibrary.MessageType.SuppressErrorMsg, session["LAST_MESSAGE_TEXT"]);
         }
 
-        public static void ShowFolderAcccessError(Session session, string actionMethod, string caption, string backupDirectory, string message, string readCheckMsg, string writeCheckMsg)
+        public static void ShowFolderAccessError(Session session, string actionMethod, string caption, string backupDirectory, string message, string readCheckMsg, string writeCheckMsg)
         {
             session["LAST_MESSAGE_HEADER"] = caption;
 
@@ -295,13 +295,13 @@ namespace Sytaria.EIOBoard.CustomAction
             string emptyStr = string.Empty;
             string backupDirectory; //backup folder
             string backupFilePath;  //backup file
-            string backupDirInfo = "Backup Directory";
+            string backupDirCaption = "Backup Directory";
             string message = emptyStr;
             string actionResult = emptyStr;
 
-            string SQLPathCheckMsg = emptyStr;
+            string sourcePathCheckMsg = emptyStr;
             
-            string connPathCheckMsg = emptyStr;
+            string destPathCheckMsg = emptyStr;
             string sSourceSqlServerName = emptyStr;
             string sSourceSqlServerSvcAccount = emptyStr;
             string sDestSqlServerName = emptyStr;
@@ -389,20 +389,20 @@ namespace Sytaria.EIOBoard.CustomAction
             // Checks access only when the folder itself is valid. IsValidDir writes its own
             // message into message when it returns false.
             if (message.Length <= 0 && !backupDirectory.Equals(emptyStr) && !backupDirectory.Equals("{}") &&
-               Helper.IsValidDir(backupDirectory, backupDirInfo, out message))
+               Helper.IsValidDir(backupDirectory, backupDirCaption, out message))
             {
-                Helper.IsPathAccessible(backupDirectory, backupDirInfo, sDestSqlServerName, sDestSqlServerSvcAccount, out connPathCheckMsg);
+                Helper.IsPathAccessible(backupDirectory, backupDirCaption, sDestSqlServerName, sDestSqlServerSvcAccount, out destPathCheckMsg);
 
                 // Skipped when both accounts are the same, because that account was already
                 // checked just above.
                 if (!sqlServerDBExist && !sSourceSqlServerSvcAccount.Equals(sDestSqlServerSvcAccount))
                 {
-                    Helper.IsPathAccessible(backupDirectory, backupDirInfo, sSourceSqlServerName, sSourceSqlServerSvcAccount, out SQLPathCheckMsg);
+                    Helper.IsPathAccessible(backupDirectory, backupDirCaption, sSourceSqlServerName, sSourceSqlServerSvcAccount, out sourcePathCheckMsg);
                 }
             }
 
         SkipBackupDirCheck:
-            if (message.Length > 0 || connPathCheckMsg.Length > 0 || SQLPathCheckMsg.Length > 0)
+            if (message.Length > 0 || destPathCheckMsg.Length > 0 || sourcePathCheckMsg.Length > 0)
             {
                 session["CUSTOM_ACTION_RESULT"] = FAILED;
 
@@ -413,7 +413,7 @@ namespace Sytaria.EIOBoard.CustomAction
                     session["DATABASE_BACKUP_FILE_PATH"] = string.Empty;
                     if (!suppressError)
                     {
-                        ShowFileAcccessError(session, actionMethod, "Backup File Path", message);
+                        ShowFileAccessError(session, actionMethod, "Backup File Path", message);
                     }
                 }
                 else
@@ -422,7 +422,7 @@ namespace Sytaria.EIOBoard.CustomAction
 
                     if (!suppressError)
                     {
-                        ShowFolderAcccessError(session, actionMethod, backupDirInfo, backupDirectory, message, connPathCheckMsg, SQLPathCheckMsg);
+                        ShowFolderAccessError(session, actionMethod, backupDirCaption, backupDirectory, message, destPathCheckMsg, sourcePathCheckMsg);
                     }
                 }
             }
@@ -444,11 +444,11 @@ namespace Sytaria.EIOBoard.CustomAction
         {
             ActionResult action = ActionResult.Success;
             string actionMethod = "VerifyPathIsWritable";
-            string backupDirInfo = "Backup Directory";
+            string backupDirCaption = "Backup Directory";
             UpdateLog(session, actionMethod, HelperLibrary.MessageType.CustomActionStart);
 
             string message = string.Empty;
-            if (Helper.IsPathWritable(session["DATABASE_BACKUP_DIRECTORY"], backupDirInfo, out message))
+            if (Helper.IsPathWritable(session["DATABASE_BACKUP_DIRECTORY"], backupDirCaption, out message))
             {
                 session["CUSTOM_ACTION_RESULT"] = PASSED;
                 session["LAST_MESSAGE_HEADER"] = "Test Backup Directory";
@@ -457,7 +457,7 @@ namespace Sytaria.EIOBoard.CustomAction
             else
             {
                 session["CUSTOM_ACTION_RESULT"] = FAILED;
-                session["LAST_MESSAGE_HEADER"] = backupDirInfo;
+                session["LAST_MESSAGE_HEADER"] = backupDirCaption;
                 session["LAST_MESSAGE_TEXT"] = message;
             }
 
@@ -484,11 +484,11 @@ namespace Sytaria.EIOBoard.CustomAction
             UpdateLog(session, actionMethod, HelperLibrary.MessageType.CustomActionStart);
             try
             {
-                string eioBoardUrl = string.Empty;
-                eioBoardUrl = string.IsNullOrEmpty(session["EIOBOARD"]) ? "{}" : session["EIOBOARD"];
-                if (!eioBoardUrl.Equals("{}"))
+                string eioBoardDir = string.Empty;
+                eioBoardDir = string.IsNullOrEmpty(session["EIOBOARD"]) ? "{}" : session["EIOBOARD"];
+                if (!eioBoardDir.Equals("{}"))
                 {
-                    string eioBoardPath = Helper.FixPath(eioBoardUrl);
+                    string eioBoardPath = Helper.FixPath(eioBoardDir);
                     string backupFolder = string.Empty;
                     if (eioBoardPath.EndsWith(@"\"))
                     {
@@ -861,13 +861,13 @@ namespace Sytaria.EIOBoard.CustomAction
                 if (afterInstall && !session["SQL_SERVER_INSTALL"].Equals("0"))
                 {
                     string version = session["SQL_SERVER_VERSION"];
-                    string validMediaCabPath = isValidSQLMediaPath(session);
+                    string longPathMsg = isValidSQLMediaPath(session);
 
                     // isValidSQLMediaPath returns TRUE when the setup media path is usable. Any
                     // other value describes the long-path problem and is put into the exception.
-                    if (!validMediaCabPath.Equals(TRUE))
+                    if (!longPathMsg.Equals(TRUE))
                     {
-                        exception = GetLongPathException(version, validMediaCabPath);
+                        exception = GetLongPathException(version, longPathMsg);
                     }
                     else
                     {
