@@ -190,8 +190,8 @@ namespace Sytaria.EIOBoard.CustomAction
                 string strEIOBoardFolder = Helper.FixPath(session["EIOBOARD"]);
 
                 var virtualDir = string.Empty;
-                var apiFileName = string.Empty;
-                var desingerModelActionVirtualFolder = string.Empty;
+                var apiUrl = string.Empty;
+                var relativeApiPath = string.Empty;
 
                 // The interpolated $@ string doubles the braces, so the text written is the
                 // literal JavaScript ${window.location.origin}/, evaluated in the browser's
@@ -206,10 +206,10 @@ namespace Sytaria.EIOBoard.CustomAction
                     apiHostUrl = $@"{apiHostUrl}{virtualDir}";
                 }
 
-                apiFileName = $@"{apiHostUrl}api/";
+                apiUrl = $@"{apiHostUrl}api/";
                 // Removing the origin prefix leaves the relative part: "eio/api/" with a virtual
                 // directory, or "api/" without one.
-                desingerModelActionVirtualFolder = $@"{apiFileName.Replace(hostUrl, "")}";
+                relativeApiPath = apiUrl.Replace(hostUrl, "");
                 
                 if (!string.IsNullOrEmpty(strEIOBoardFolder))
                 {
@@ -240,15 +240,15 @@ namespace Sytaria.EIOBoard.CustomAction
                         stringBuilder.Append(Environment.NewLine);
                         stringBuilder.Append(@"        // API url");
                         stringBuilder.Append(Environment.NewLine);
-                        stringBuilder.Append($@"        window.__env.relativePath = `{apiFileName}`;");
+                        stringBuilder.Append($@"        window.__env.relativePath = `{apiUrl}`;");
                         stringBuilder.Append(Environment.NewLine);
                         stringBuilder.Append(@"        // report urls");
                         stringBuilder.Append(Environment.NewLine);
                         stringBuilder.Append($@"        window.__env.hostUrl = `{hostUrl}`;");
                         stringBuilder.Append(Environment.NewLine);
-                        stringBuilder.Append($@"        window.__env.designerModelAction = `{desingerModelActionVirtualFolder}ReportDesigner/GetReportDesignerModel`;");
+                        stringBuilder.Append($@"        window.__env.designerModelAction = `{relativeApiPath}ReportDesigner/GetReportDesignerModel`;");
                         stringBuilder.Append(Environment.NewLine);
-                        stringBuilder.Append($@"        window.__env.viewerModelAction = `{desingerModelActionVirtualFolder}WebDocumentViewer/invoke`;");
+                        stringBuilder.Append($@"        window.__env.viewerModelAction = `{relativeApiPath}WebDocumentViewer/invoke`;");
                         stringBuilder.Append(Environment.NewLine);
                         stringBuilder.Append($@"        window.__env.production = true;");
                         stringBuilder.Append(Environment.NewLine);
@@ -276,15 +276,15 @@ namespace Sytaria.EIOBoard.CustomAction
                             }
                             else if (envConfig.StartsWith("window.__env.apiUrl"))
                             {
-                                v2EnvConfigSettingsLines[line] = $@"    window.__env.apiUrl = `{apiFileName}`;";
+                                v2EnvConfigSettingsLines[line] = $@"    window.__env.apiUrl = `{apiUrl}`;";
                             }
                             else if (envConfig.StartsWith("window.__env.designerModelAction"))
                             {
-                                v2EnvConfigSettingsLines[line] = $@"    window.__env.designerModelAction = `{desingerModelActionVirtualFolder}ReportDesigner/GetReportDesignerModel`;";
+                                v2EnvConfigSettingsLines[line] = $@"    window.__env.designerModelAction = `{relativeApiPath}ReportDesigner/GetReportDesignerModel`;";
                             }
                             else if (envConfig.StartsWith("window.__env.viewerModelAction"))
                             {
-                                v2EnvConfigSettingsLines[line] = $@"    window.__env.viewerModelAction = `{desingerModelActionVirtualFolder}WebDocumentViewer/invoke`;";
+                                v2EnvConfigSettingsLines[line] = $@"    window.__env.viewerModelAction = `{relativeApiPath}WebDocumentViewer/invoke`;";
                             }
                             else if (envConfig.StartsWith("window.__env.redirectUrl"))
                             {
@@ -750,62 +750,62 @@ namespace Sytaria.EIOBoard.CustomAction
                 !string.IsNullOrEmpty(session["DATABASE_NAME"]))
             {
 
-                var connectionstring = GetConnectionStringKeysAndValues(session, session["SQL_SERVER_CONNECTION_STRING"], false);
-                if (connectionstring.Count > 0)
+                var keyValues = GetConnectionStringKeysAndValues(session, session["SQL_SERVER_CONNECTION_STRING"], false);
+                if (keyValues.Count > 0)
                 {
 
                     // Both spellings of a key are updated when present, and the standard spelling
                     // is added only when neither exists.
-                    if (connectionstring.ContainsKey("Server") || connectionstring.ContainsKey("Data Source"))
+                    if (keyValues.ContainsKey("Server") || keyValues.ContainsKey("Data Source"))
                     {
-                        if (connectionstring.ContainsKey("Server")) connectionstring["Server"] = session["SQL_SERVER_NAME"];
-                        if (connectionstring.ContainsKey("Data Source")) connectionstring["Data Source"] = session["SQL_SERVER_NAME"];
+                        if (keyValues.ContainsKey("Server")) keyValues["Server"] = session["SQL_SERVER_NAME"];
+                        if (keyValues.ContainsKey("Data Source")) keyValues["Data Source"] = session["SQL_SERVER_NAME"];
                     }
                     else
                     {
-                        connectionstring.Add("Data Source", session["SQL_SERVER_NAME"]);
+                        keyValues.Add("Data Source", session["SQL_SERVER_NAME"]);
                     }
 
-                    if (connectionstring.ContainsKey("Uid") || connectionstring.ContainsKey("User ID"))
+                    if (keyValues.ContainsKey("Uid") || keyValues.ContainsKey("User ID"))
                     {
-                        if (connectionstring.ContainsKey("Uid")) connectionstring["Uid"] = session["DATABASE_USERNAME"];
-                        if (connectionstring.ContainsKey("User ID")) connectionstring["User ID"] = session["DATABASE_USERNAME"];
+                        if (keyValues.ContainsKey("Uid")) keyValues["Uid"] = session["DATABASE_USERNAME"];
+                        if (keyValues.ContainsKey("User ID")) keyValues["User ID"] = session["DATABASE_USERNAME"];
                     }
                     else
                     {
-                        connectionstring.Add("User ID", session["DATABASE_USERNAME"]);
+                        keyValues.Add("User ID", session["DATABASE_USERNAME"]);
                     }
 
-                    if (connectionstring.ContainsKey("Pwd") || connectionstring.ContainsKey("Password"))
+                    if (keyValues.ContainsKey("Pwd") || keyValues.ContainsKey("Password"))
                     {
-                        if (connectionstring.ContainsKey("Pwd")) connectionstring["Pwd"] = session["DATABASE_PASSWORD"];
-                        if (connectionstring.ContainsKey("Password")) connectionstring["Password"] = session["DATABASE_PASSWORD"];
+                        if (keyValues.ContainsKey("Pwd")) keyValues["Pwd"] = session["DATABASE_PASSWORD"];
+                        if (keyValues.ContainsKey("Password")) keyValues["Password"] = session["DATABASE_PASSWORD"];
                     }
                     else
                     {
-                        connectionstring.Add("Password", session["DATABASE_PASSWORD"]);
+                        keyValues.Add("Password", session["DATABASE_PASSWORD"]);
                     }
 
-                    if (connectionstring.ContainsKey("Database") || connectionstring.ContainsKey("Initial Catalog"))
+                    if (keyValues.ContainsKey("Database") || keyValues.ContainsKey("Initial Catalog"))
                     {
-                        if (connectionstring.ContainsKey("Database")) connectionstring["Database"] = session["DATABASE_NAME"];
-                        if (connectionstring.ContainsKey("Initial Catalog")) connectionstring["Initial Catalog"] = session["DATABASE_NAME"];
+                        if (keyValues.ContainsKey("Database")) keyValues["Database"] = session["DATABASE_NAME"];
+                        if (keyValues.ContainsKey("Initial Catalog")) keyValues["Initial Catalog"] = session["DATABASE_NAME"];
                     }
                     else
                     {
-                        connectionstring.Add("Initial Catalog", session["DATABASE_NAME"]);
+                        keyValues.Add("Initial Catalog", session["DATABASE_NAME"]);
                     }
 
                     // A pool size already in the string is kept; 7 is only the default added when
                     // none is present.
-                    if (!connectionstring.ContainsKey("Min Pool Size"))
+                    if (!keyValues.ContainsKey("Min Pool Size"))
                     {
-                        connectionstring.Add("Min Pool Size", "7");
+                        keyValues.Add("Min Pool Size", "7");
                     }
 
                     // Keys are joined as key=value with ";", so values that themselves contain ";"
                     // or "=" are written unquoted.
-                    session["SQL_SERVER_CONNECTION_STRING"] = string.Join(";", connectionstring.Select(kv => string.Format("{0}={1}", kv.Key, kv.Value != null ? kv.Value : string.Empty)));
+                    session["SQL_SERVER_CONNECTION_STRING"] = string.Join(";", keyValues.Select(kv => string.Format("{0}={1}", kv.Key, kv.Value != null ? kv.Value : string.Empty)));
                 }
                 else
                 {

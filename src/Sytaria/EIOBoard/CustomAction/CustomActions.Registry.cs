@@ -584,9 +584,9 @@ namespace Sytaria.EIOBoard.CustomAction
         {
             bool isRegKeyExist = false;
 
-            using (RegistryKey regKey = GetRegistryBaseKey(hive, view))
+            using (RegistryKey baseKey = GetRegistryBaseKey(hive, view))
             {
-                isRegKeyExist = isRegistryKeyExists(regKey, key);
+                isRegKeyExist = isRegistryKeyExists(baseKey, key);
             }
 
             return isRegKeyExist;
@@ -819,11 +819,11 @@ namespace Sytaria.EIOBoard.CustomAction
                 sbData.AppendLine("=============================OS Information=======================");
                 sbData.AppendLine();
 
-                foreach (ManagementObject singleify in mos.Get())
+                foreach (ManagementObject operatingSystem in mos.Get())
                 {
-                    foreach (var obj in singleify.Properties)
+                    foreach (var property in operatingSystem.Properties)
                     {
-                        sbData.AppendLine(string.Format("{0}:{1}", obj.Name, obj.Value));
+                        sbData.AppendLine(string.Format("{0}:{1}", property.Name, property.Value));
                     }
                 }
                 sbData.AppendLine();

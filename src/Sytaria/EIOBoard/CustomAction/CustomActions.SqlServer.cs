@@ -173,7 +173,7 @@ namespace Sytaria.EIOBoard.CustomAction
                         {
                             if (key != null)
                             {
-                                session["REBOOT_MSG"] = string.Format("Key: HKEY_LOCAL_MACHINE\\{0}", REGISTRY_SUB_KEY_FOR_WINDOWS_PENDING_REBOOT);;
+                                session["REBOOT_MSG"] = string.Format("Key: HKEY_LOCAL_MACHINE\\{0}", REGISTRY_SUB_KEY_FOR_WINDOWS_PENDING_REBOOT);
                                 isRebootRequired = true;
                                 return isRebootRequired;
                             }
@@ -182,7 +182,7 @@ namespace Sytaria.EIOBoard.CustomAction
                         {
                             if (key != null)
                             {
-                                session["REBOOT_MSG"] = string.Format("Key: HKEY_LOCAL_MACHINE\\{0}", REGISTRY_SUB_KEY_FOR_WINDOWS_PENDING_REBOOT);;
+                                session["REBOOT_MSG"] = string.Format("Key: HKEY_LOCAL_MACHINE\\{0}", REGISTRY_SUB_KEY_FOR_WINDOWS_PENDING_REBOOT);
                                 isRebootRequired = true;
                                 return isRebootRequired;
                             }
@@ -191,7 +191,7 @@ namespace Sytaria.EIOBoard.CustomAction
                         {
                             if (key != null)
                             {
-                                session["REBOOT_MSG"] = string.Format("Key: HKEY_LOCAL_MACHINE\\{0}", REGISTRY_SUB_KEY_FOR_WINDOWS_UPDATE);;
+                                session["REBOOT_MSG"] = string.Format("Key: HKEY_LOCAL_MACHINE\\{0}", REGISTRY_SUB_KEY_FOR_WINDOWS_UPDATE);
                                 isRebootRequired = true;
                                 return isRebootRequired;
                             }
@@ -200,7 +200,7 @@ namespace Sytaria.EIOBoard.CustomAction
                         {
                             if (key != null)
                             {
-                                session["REBOOT_MSG"] = string.Format("Key: HKEY_LOCAL_MACHINE\\{0}", REGISTRY_SUB_KEY_FOR_WINDOWS_UPDATE);;
+                                session["REBOOT_MSG"] = string.Format("Key: HKEY_LOCAL_MACHINE\\{0}", REGISTRY_SUB_KEY_FOR_WINDOWS_UPDATE);
                                 isRebootRequired = true;
                                 return isRebootRequired;
                             }
@@ -685,10 +685,10 @@ namespace Sytaria.EIOBoard.CustomAction
         {
             String strVersionNumber = "0";
 
-            Version latestSQLVersion = new Version(0, 0, 0, 0);
-            if (isValidVersion(strSQLVersion, out latestSQLVersion))
+            Version sqlVersion = new Version(0, 0, 0, 0);
+            if (isValidVersion(strSQLVersion, out sqlVersion))
             {
-                switch (latestSQLVersion.Major)
+                switch (sqlVersion.Major)
                 {
                     case 17:
                         strVersionNumber = "2025";

@@ -191,12 +191,12 @@ namespace Sytaria.EIOBoard.CustomAction
                     string connStrAtt = connectionstring;
                     string connValue = connStrAtt;
 
-                    foreach (string s in ConnStringAttributes)
+                    foreach (string attribute in ConnStringAttributes)
                     {
                         startIndex = index = 0;
-                        if (connectionstring.ToLower().Contains(s.ToLower()))
+                        if (connectionstring.ToLower().Contains(attribute.ToLower()))
                         {
-                            index = connectionstring.IndexOf(s, StringComparison.InvariantCultureIgnoreCase);
+                            index = connectionstring.IndexOf(attribute, StringComparison.InvariantCultureIgnoreCase);
                             var substrConnstr = connectionstring.Substring(0, index).Trim();
 
                             // Only a match directly after ';' counts as a key; this keeps "Server"
@@ -207,22 +207,22 @@ namespace Sytaria.EIOBoard.CustomAction
                                 // IndexOf finds the first occurrence only; if that one is not
                                 // preceded by ';' the attribute is skipped even when a later real
                                 // occurrence exists.
-                                startIndex = connectionstring.IndexOf(s, StringComparison.InvariantCultureIgnoreCase);
-                                connStrAtt = connectionstring.Substring(startIndex + s.Length).Trim();
+                                startIndex = connectionstring.IndexOf(attribute, StringComparison.InvariantCultureIgnoreCase);
+                                connStrAtt = connectionstring.Substring(startIndex + attribute.Length).Trim();
                                 connValue = connStrAtt;
 
                                 // Cuts the remainder at every other attribute name that follows a
                                 // ';', leaving only this attribute's "=value;" text. Example: from
                                 // ";Server=db1;Database=Board" the Server pass keeps "=db1;" and
                                 // yields "db1".
-                                foreach (string s1 in ConnStringAttributes)
+                                foreach (string otherAttribute in ConnStringAttributes)
                                 {
                                     // A value that itself holds ';' followed by an attribute name
                                     // is cut short at that point.
                                     index = 0;
-                                    if (connStrAtt.ToLower().Contains(s1.ToLower()))
+                                    if (connStrAtt.ToLower().Contains(otherAttribute.ToLower()))
                                     {
-                                        index = connStrAtt.IndexOf(s1, StringComparison.InvariantCultureIgnoreCase);
+                                        index = connStrAtt.IndexOf(otherAttribute, StringComparison.InvariantCultureIgnoreCase);
                                         substrConnstr = connStrAtt.Substring(0, index).Trim();
 
                                         if (substrConnstr.EndsWith(";"))
@@ -244,7 +244,7 @@ namespace Sytaria.EIOBoard.CustomAction
                                 // Source" and "Server" both become "Server"), so the first one
                                 // found in ConnStringAttributes order wins and later duplicates
                                 // are dropped.
-                                var keyname = updateAttrName ? GetKeyName(s) : s;
+                                var keyname = updateAttrName ? GetKeyName(attribute) : attribute;
 
                                 // Without updateAttrName the raw attribute spelling from
                                 // ConnStringAttributes is the key, as given in that list rather

@@ -25,15 +25,15 @@ namespace Sytaria.EIOBoard.CustomAction
             UpdateLog(session, customActionName, HelperLibrary.MessageType.CustomActionStart);
             try
             {
-                string srcSQLPath, SQLUninstCmd, SQLProductCode, srcSQLVersion, SQLVersion, srcSQLxVersion;
-                Version SQLSrcVersion;
+                string srcSQLPath, SQLUninstCmd, SQLProductCode, srcSQLVersion, SQLVersion, srcSQLMajorVersion;
+                Version parsedSrcSQLVersion;
 
                 // "{}" is the "not found" marker for product code, source path and uninstall
                 // command alike. Resetting the session properties first means an early exit leaves
                 // them unset rather than holding values from an earlier run.
                 session["SOURCE_SQL_PATH"] = SQLProductCode = session["SQL_SERVER_PRODUCT_CODE"] = "{}";
                 srcSQLPath = SQLUninstCmd = SQLProductCode;
-                srcSQLxVersion = SQLVersion = "0";
+                srcSQLMajorVersion = SQLVersion = "0";
                 // Removal is off by default. It becomes YES only after the user agrees, or the new
                 // instance info is already saved, and an installer path was found.
                 session["REMOVE_SQL_INSTANCE"] = NO;
@@ -41,11 +41,11 @@ namespace Sytaria.EIOBoard.CustomAction
                 // An empty SOURCE_SQL_SERVER_VERSION counts as "0", which skips the whole
                 // migration check below.
                 srcSQLVersion = !string.IsNullOrEmpty(session["SOURCE_SQL_SERVER_VERSION"]) ? session["SOURCE_SQL_SERVER_VERSION"] : "0";
-                SQLSrcVersion = new Version(0,0,0,0);
+                parsedSrcSQLVersion = new Version(0,0,0,0);
                 // The check only goes ahead when the source version parses and is not a supported
-                // version. The order matters: isValidVersion must fill SQLSrcVersion before
+                // version. The order matters: isValidVersion must fill parsedSrcSQLVersion before
                 // isSupportedSQLVersion reads it.
-                if (!srcSQLVersion.Equals("0") && isValidVersion(srcSQLVersion, out SQLSrcVersion) && !isSupportedSQLVersion(SQLSrcVersion))
+                if (!srcSQLVersion.Equals("0") && isValidVersion(srcSQLVersion, out parsedSrcSQLVersion) && !isSupportedSQLVersion(parsedSrcSQLVersion))
                 {
                     // "{}" here means no source instance was detected, so there is nothing to
                     // migrate or remove.
@@ -67,7 +67,7 @@ namespace Sytaria.EIOBoard.CustomAction
                         {
                             // Major 9 and 10 each need a different setup command-line syntax. Any
                             // other major version leaves SQL_UNINSTALL_CMD untouched.
-                            switch (SQLSrcVersion.Major)
+                            switch (parsedSrcSQLVersion.Major)
                             {
                                 case 9: // for 2005
                                     session["SQL_UNINSTALL_CMD"] = string.Format("/qb REMOVE=ALL INSTANCENAME={0}", session["SOURCE_SQL_SERVER_INSTANCE"]);
@@ -76,10 +76,10 @@ namespace Sytaria.EIOBoard.CustomAction
                                     session["SQL_UNINSTALL_CMD"] = string.Format("/action=uninstall /FEATURES=SQL,Tools,SNAC_SDK /INSTANCENAME={0}", session["SOURCE_SQL_SERVER_INSTANCE"]);
                                     break;
                             }
-                            srcSQLxVersion = SQLSrcVersion.Major.ToString();
+                            srcSQLMajorVersion = parsedSrcSQLVersion.Major.ToString();
 
                             SQLProductCode = GetSQLInstanceProductCode(session["SOURCE_SQL_SERVER_INSTANCE"], session["SOURCE_SQL_SERVER_PLATFORM"]);
-                            srcSQLPath = GetSQLInstallerPath(SQLVersion, srcSQLxVersion, session["SOURCE_SQL_SERVER_PLATFORM"]);
+                            srcSQLPath = GetSQLInstallerPath(SQLVersion, srcSQLMajorVersion, session["SOURCE_SQL_SERVER_PLATFORM"]);
 
                             // Session values are only overwritten with real results, so "{}" stays
                             // the marker when lookup fails.
@@ -93,14 +93,14 @@ namespace Sytaria.EIOBoard.CustomAction
                             }
                         }
                         System.Windows.Forms.DialogResult result = System.Windows.Forms.DialogResult.Cancel;
-                        bool flag = false;
+                        bool newInstanceInfoSaved = false;
                         // If settings for a new instance were already saved in the registry, the
                         // alert is skipped and treated as if the user chose Yes.
                         if (GetNewSQLInstanceInfoFromRegistry(session))
                         {
-                            flag = true;
+                            newInstanceInfoSaved = true;
                         }
-                        if (!flag)
+                        if (!newInstanceInfoSaved)
                         {
                             result = ShowMigrationAlert(session["SOURCE_SQL_SERVER_INSTANCE"], SQLVersion, isEIOBoardSQLInstance);
                         }
@@ -127,7 +127,7 @@ namespace Sytaria.EIOBoard.CustomAction
                             {
                                 session["REMOVE_SQL_INSTANCE"] = NO;
 
-                                if (!flag)
+                                if (!newInstanceInfoSaved)
                                 {
                                     ShowErrorOnSQLUninstallation(SQLVersion, UnInstallSQLError.PACKAGE_NOT_FOUND);
                                 }
@@ -314,14 +314,14 @@ namespace Sytaria.EIOBoard.CustomAction
             // Windows authentication follows USE_WINDOWS_AUTH, as in TestSqlConnection.
             bool isWindowsAuth = !string.IsNullOrEmpty(session["USE_WINDOWS_AUTH"]) && Convert.ToBoolean(session["USE_WINDOWS_AUTH"]);
             Helper helper = GetHelperInstance(session, session["SQL_SERVER_NAME"], isWindowsAuth, session["DATABASE_USERNAME"], session["DATABASE_PASSWORD"], session["DATABASE_NAME"], string.Empty);
-            string testDir = session["SHARED_BACKUP_DIRECTORY"];
+            string sharedBackupDir = session["SHARED_BACKUP_DIRECTORY"];
             if (helper.TestConnection())
             {
                 if (helper.IsDatabaseExists())
                 {
                     // IsPathWritable supplies its own failure text through message, so this branch
                     // sets none.
-                    if (Helper.IsPathWritable(testDir, "Shared Backup Directory", out message))
+                    if (Helper.IsPathWritable(sharedBackupDir, "Shared Backup Directory", out message))
                     {
                         sourceConnSuccess = true;
                     }
