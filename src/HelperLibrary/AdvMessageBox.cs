@@ -31,8 +31,8 @@ namespace HelperLibrary
         {
             const int WS_VSCROLL = 0x00200000;
 
-            int i = GetWindowLong(ctl.Handle, -16);
-            return (i & WS_VSCROLL) > 0;
+            int style = GetWindowLong(ctl.Handle, -16);
+            return (style & WS_VSCROLL) > 0;
         }
 
         #region Private members
@@ -699,12 +699,11 @@ namespace HelperLibrary
                 // the file in whatever program is associated with it.
                 if (File.Exists(LogFilePath))
                 {
-                    string open = LogFilePath;
                     Process openLog = new Process();
                     openLog.StartInfo = new ProcessStartInfo()
                     {
                         UseShellExecute = true,
-                        FileName = open
+                        FileName = LogFilePath
                     };
                     openLog.Start();
                 }

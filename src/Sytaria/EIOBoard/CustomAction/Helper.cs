@@ -103,7 +103,7 @@ namespace Sytaria.EIOBoard.CustomAction
             // The check waits 5 seconds after Start, shows a message, then waits 10 more before
             // the final status check, so a slow start blocks for at least 15 seconds plus the time
             // the message box is open.
-            bool instanceFound = false, defaultInstanceFound = false;
+            bool instanceFound = false, namedInstanceFound = false;
             bool result = false;
             ErrorMessage = string.Empty;
             string message = string.Empty, serviceName = service.ToUpper();
@@ -120,12 +120,12 @@ namespace Sytaria.EIOBoard.CustomAction
                     if (scTemp.DisplayName.ToUpper().Contains("SQL SERVER"))
                     {
                         // The service name is matched first as given, then as "MSSQL$" plus the
-                        // name; the second match also sets defaultInstanceFound, so SQLService
+                        // name; the second match also sets namedInstanceFound, so SQLService
                         // becomes the prefixed name.
-                        instanceFound = (scTemp.ServiceName.ToUpper().Equals(serviceName) ? true : (defaultInstanceFound = scTemp.ServiceName.ToUpper().Equals(namedInstanceService)));
+                        instanceFound = (scTemp.ServiceName.ToUpper().Equals(serviceName) ? true : (namedInstanceFound = scTemp.ServiceName.ToUpper().Equals(namedInstanceService)));
                         if (instanceFound)
                         {
-                            if (defaultInstanceFound)
+                            if (namedInstanceFound)
                             {
                                 SQLService = namedInstanceService;
                             }
@@ -1007,9 +1007,7 @@ namespace Sytaria.EIOBoard.CustomAction
 
         public static bool IsPortInUse(int port)
         {
-            // The variable is true when a TCP listener already uses the port, matching the method
-            // name.
-            bool isAvailable = false;
+            bool isInUse = false;
             System.Net.NetworkInformation.IPGlobalProperties IPGP = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
             System.Net.IPEndPoint[] alistenendpoints = IPGP.GetActiveTcpListeners();
 
@@ -1017,11 +1015,11 @@ namespace Sytaria.EIOBoard.CustomAction
             {
                 if (endPoint.Port == port)
                 {
-                    isAvailable = true;
+                    isInUse = true;
                     break;
                 }
             }
-            return isAvailable;
+            return isInUse;
         }
     }
 }
