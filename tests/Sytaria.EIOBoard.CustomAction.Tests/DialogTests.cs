@@ -10,7 +10,7 @@ using Xunit;
 namespace Sytaria.EIOBoard.CustomAction.Tests
 {
     /// <summary>
-    /// Job 22: the error dialog, shown for real under Xvfb and answered by clicking its buttons.
+    /// The error dialog, shown for real under Xvfb and answered by clicking its buttons.
     /// </summary>
     public class DialogTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace Sytaria.EIOBoard.CustomAction.Tests
 {
     /// <summary>
-    /// Jobs 2, 4, 5, 17 and 21: IIS's configuration (the IIS stand-in's applicationHost.config),
+    /// IIS's configuration (the IIS stand-in's applicationHost.config),
     /// the site's files and the scripts that change IIS.
     /// </summary>
     public class IisTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace Sytaria.EIOBoard.CustomAction.Tests
 {
     /// <summary>
-    /// Jobs 15 and 16: the installation key and the install status, against the licence server
+    /// The installation key and the install status, against the licence server
     /// stand-in, which refuses every call.
     /// </summary>
     public class LicenceTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 namespace Sytaria.EIOBoard.CustomAction.Tests
 {
     /// <summary>
-    /// Jobs 13, 17 and 18: registry export and import through reg.exe, the old product found
+    /// Registry export and import through reg.exe, the old product found
     /// through WMI, and the removal of the old product and the old SQL Server.
     /// </summary>
     public class MachineTests

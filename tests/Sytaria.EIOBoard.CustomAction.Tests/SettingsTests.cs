@@ -5,7 +5,7 @@ using Xunit;
 namespace Sytaria.EIOBoard.CustomAction.Tests
 {
     /// <summary>
-    /// Job 12: the saved settings in HKLM, with the password and the installation key encrypted.
+    /// The saved settings in HKLM, with the password and the installation key encrypted.
     /// </summary>
     public class SettingsTests
     {

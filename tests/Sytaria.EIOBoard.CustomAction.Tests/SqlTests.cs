@@ -10,7 +10,7 @@ using Xunit;
 namespace Sytaria.EIOBoard.CustomAction.Tests
 {
     /// <summary>
-    /// Jobs 6 to 10: connection checks, databases, scripts, backups and restore against the SQL
+    /// Connection checks, databases, scripts, backups and restore against the SQL
     /// Server stand-in's instance folders.
     /// </summary>
     public class SqlTests

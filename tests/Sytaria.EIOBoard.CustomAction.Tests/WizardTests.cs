@@ -10,9 +10,9 @@ using Xunit;
 namespace Sytaria.EIOBoard.CustomAction.Tests
 {
     /// <summary>
-    /// Jobs 1, 3, 11, 14, 19 and 20: navigation, input and folder checks, and what the registry tells.
+    /// Navigation, input and folder checks, and what the registry tells.
     /// </summary>
-    public class HostJobsTests
+    public class WizardTests
     {
         private const string SqlServerKey = @"Software\Microsoft\Microsoft SQL Server";
 
