@@ -336,9 +336,9 @@ namespace Sytaria.EIOBoard.CustomAction
             bool result = false;
             try
             {
-                // Keys are looked up by their raw spelling ("Server", "User ID", "Password",
-                // "Database"), so strings written with "Data Source", "Uid", "Pwd" or "Initial
-                // Catalog" fail the check.
+                // The two-argument overload maps synonyms first ("Data Source", "Uid", "Pwd" and
+                // "Initial Catalog" become "Server", "User ID", "Password" and "Database"), so
+                // either spelling passes the check.
                 var keyValues = GetConnectionStringKeysAndValues(session, strCon);
 
                 if (keyValues.Keys.Contains("Server") && keyValues.Keys.Contains("User ID")
@@ -359,8 +359,8 @@ namespace Sytaria.EIOBoard.CustomAction
 
         /// <summary>
         /// Parses a SQL-authenticated connection string; missing parts become String.Empty and
-        /// WindowsAuth is always false. Without updateAttrName only the exact spellings "Server",
-        /// "User ID", "Password" and "Database" are picked up.
+        /// WindowsAuth is always false. Synonyms such as "Data Source" or "Uid" are mapped to
+        /// "Server", "User ID", "Password" and "Database" first.
         /// </summary>
         private static Helper GetHelperInstance(Session session, string strCon)
         {
